@@ -7,8 +7,8 @@ namespace files_to_shm
     class Args
     {
         /// <summary>
-        /// Printable ASCII only (0x20 to 0x7E); Main appends a backslash later, so give the folder
-        /// without a trailing separator.
+        /// Printable ASCII only (0x20 to 0x7E); Main appends the platform's directory separator
+        /// later, so give the folder without a trailing separator.
         /// </summary>
         [RegularExpression(@"^[\x20-\x7E]*$",
             ErrorMessage = "BaseDir must only contain ASCII characters.")]

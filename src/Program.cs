@@ -167,7 +167,7 @@ namespace files_to_shm
 
                 // File names are built by plain concatenation, so the separator has to be added
                 // here.
-                runParams.baseDir = runParams.baseDir + '\\';
+                runParams.baseDir = runParams.baseDir + Path.DirectorySeparatorChar;
 
 
                 // Rebuilt now that maxImages is known, so the table has maxImages + 1 rows.

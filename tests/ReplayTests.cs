@@ -1,5 +1,7 @@
 using CommandLine;
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Reflection;
@@ -44,7 +46,7 @@ namespace files_to_shm
                 Program.shared_metadata[i] = MemoryMappedFile.CreateOrOpen(Program.meta_memory_names[i], Program.meta_sync_size);
             MethodInfo argParse = typeof(Program).GetMethod("ArgParse", BindingFlags.NonPublic | BindingFlags.Static);
             Parser.Default.ParseArguments<Args>(args).WithParsed(opts => argParse.Invoke(null, new object[] { opts }));
-            Program.runParams.baseDir = Program.runParams.baseDir + '\\';
+            Program.runParams.baseDir = Program.runParams.baseDir + Path.DirectorySeparatorChar;
             Program.metaHandler = new CsvHandler();
             Program.metaHandler.loadcsv(Program.runParams.csv);
             Program.fn = 1;
@@ -65,6 +67,54 @@ namespace files_to_shm
             float[] floats = new float[count];
             Buffer.BlockCopy(Read(name, count * 4), 0, floats, 0, count * 4);
             return floats;
+        }
+
+        [Fact]
+        public void CamerasSendEachFrameWithItsOffsetAsBmp()
+        {
+            // One extension for every camera: cam1's .jpg files are JPEG, cam0's hold BMP data,
+            // and both are decoded by content.
+            for (int n = 1; n <= 3; n++)
+            {
+                using (Bitmap image = new Bitmap(n, 2))
+                {
+                    image.SetPixel(0, 0, Color.FromArgb(255, 10 * n, 0, 0));
+                    image.Save(Path.Combine(dir, "c0_" + n + ".jpg"), ImageFormat.Bmp);
+                }
+                using (Bitmap image = new Bitmap(8 * n, 8))
+                {
+                    using (Graphics g = Graphics.FromImage(image))
+                        g.Clear(Color.White);
+                    if (n > 1)
+                        image.Save(Path.Combine(dir, "c1_" + n + ".jpg"), ImageFormat.Jpeg);
+                }
+            }
+            Start("-b", dir, "-m", "3", "-e", "jpg", "--cam0", "c0_", "--cam1", "c1_", "--off1", "1");
+
+            Program.TimerCallback(null);
+            AssertBmp("cameraData_dev0seq1", 1, 2, Color.FromArgb(255, 10, 0, 0));
+            AssertBmp("cameraData_dev1seq1", 16, 8, Color.White);
+            Program.TimerCallback(null);
+            AssertBmp("cameraData_dev0seq2", 2, 2, Color.FromArgb(255, 20, 0, 0));
+            AssertBmp("cameraData_dev1seq2", 24, 8, Color.White);
+            Program.TimerCallback(null);
+            AssertBmp("cameraData_dev0seq1", 3, 2, Color.FromArgb(255, 30, 0, 0));
+            Assert.All(Read("cameraData_dev1seq1", Program.camera_frame_size), b => Assert.Equal(0, b));
+            Assert.Contains(Path.Combine(dir, "c1_4.jpg") + " does not exist", output.ToString());
+        }
+
+        static void AssertBmp(string name, int width, int height, Color first)
+        {
+            Assert.Equal("BM", System.Text.Encoding.ASCII.GetString(Read(name, 2)));
+            using (MemoryMappedViewStream view = MemoryMappedFile.OpenExisting(name).CreateViewStream())
+            using (Bitmap image = new Bitmap(view))
+            {
+                Assert.Equal(width, image.Width);
+                Assert.Equal(height, image.Height);
+                Color pixel = image.GetPixel(0, 0);
+                Assert.InRange(pixel.R, first.R - 8, first.R + 8);
+                Assert.InRange(pixel.G, first.G - 8, first.G + 8);
+            }
         }
 
         [Fact]
