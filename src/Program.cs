@@ -126,7 +126,7 @@ namespace files_to_shm
         }
 
 
-        private static Exception ArgumentException { get; set; }
+        private static Exception ArgumentException { get; set; } = new ArgumentException("One or more options are invalid.");
 
         static void Main(string[] args)
         {
@@ -579,15 +579,15 @@ namespace files_to_shm
                 Console.WriteLine("MaxImages: " + opts.MaxImages);
                 Console.Write("Cam0: " + opts.Cam0);
                 Console.WriteLine(", frame offset: " + opts.off0);
-                Console.Write("Cam0: " + opts.Cam1);
+                Console.Write("Cam1: " + opts.Cam1);
                 Console.WriteLine(", frame offset: " + opts.off1);
-                Console.Write("Cam0: " + opts.Cam2);
+                Console.Write("Cam2: " + opts.Cam2);
                 Console.WriteLine(", frame offset: " + opts.off2);
-                Console.Write("Cam0: " + opts.Cam3);
+                Console.Write("Cam3: " + opts.Cam3);
                 Console.WriteLine(", frame offset: " + opts.off3);
-                Console.Write("Cam0: " + opts.Cam4);
+                Console.Write("Cam4: " + opts.Cam4);
                 Console.WriteLine(", frame offset: " + opts.off4);
-                Console.Write("Cam0: " + opts.Cam5);
+                Console.Write("Cam5: " + opts.Cam5);
                 Console.WriteLine(", frame offset: " + opts.off5);
                 Console.WriteLine("verbose: " + opts.Verbose);
                 Console.WriteLine("Delay: " + opts.Delay);
@@ -640,12 +640,13 @@ namespace files_to_shm
 
 
         /// <summary>
-        /// Only prints the error tags; Main still goes on with runParams holding its defaults.
+        /// Prints the error tags and ends the run with code 1, as ArgParse does on invalid values.
         /// </summary>
         private static void HandleParseError(IEnumerable<Error> errs)
         {
             foreach (Error error in errs)
                 System.Console.WriteLine(error.Tag);
+            Environment.Exit(1);
         }
     }
 }
