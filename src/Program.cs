@@ -189,6 +189,8 @@ namespace files_to_shm
                 // Each key other than Enter repeats the whole setup, including parsing the
                 // arguments and loading the csv again.
                 cki = Console.ReadKey();
+                // The setup repeats with a new timer, so this one stops; one timer drives replay.
+                timer.Dispose();
                 if (cki.Key == ConsoleKey.R)
                 {
                     // The next tick sends frame 1; fn is shared with the timer thread without
