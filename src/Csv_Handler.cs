@@ -62,6 +62,11 @@ namespace files_to_shm
                     String[] arr = line.Split(';');
                     //[frameNr;lat [deg]; lon [deg];alt [m];velocity[m / s]; Ax[m/s ^ 2]; Ay[m /s ^ 2]; Az[m / s ^ 2]; Mx[mgauss]; My[mgauss]; Mz[mgauss]]
                     linenum = int.Parse(arr[0]);
+                    // A frame number past maxImages has no row to go in, so reading stops there.
+                    if (linenum >= metadata.Length)
+                    {
+                        break;
+                    }
                     metadata[linenum].frameID = int.Parse(arr[0]);
                     // Parsed with en-US culture so the decimal separator is always a dot, whatever
                     // the machine locale.

@@ -92,6 +92,10 @@ namespace files_to_shm
         /// </summary>
         public static CultureInfo culture = CultureInfo.CreateSpecificCulture("en-US");
         public static bool isPaused = false;
+        /// <summary>
+        /// Held for a whole tick, so ticks never overlap and Main's reset waits for a running one.
+        /// </summary>
+        public static object tickLock = new object();
 
         public static CsvHandler metaHandler = new CsvHandler();
 
@@ -193,9 +197,12 @@ namespace files_to_shm
                 timer.Dispose();
                 if (cki.Key == ConsoleKey.R)
                 {
-                    // The next tick sends frame 1; fn is shared with the timer thread without
-                    // locking.
-                    fn = 1;
+                    // The next tick sends frame 1; a tick still running finishes first, so it
+                    // cannot advance fn past the reset.
+                    lock (tickLock)
+                    {
+                        fn = 1;
+                    }
                 }
                 if (cki.Key == ConsoleKey.P)
                 {
@@ -220,6 +227,11 @@ namespace files_to_shm
 
         public static void TimerCallback(Object o)
         {
+            // A tick that comes while the previous one still runs is skipped.
+            if (!Monitor.TryEnter(tickLock))
+            {
+                return;
+            }
             GCLatencyMode oldMode = GCSettings.LatencyMode;
 
             RuntimeHelpers.PrepareConstrainedRegions();
@@ -335,10 +347,10 @@ namespace files_to_shm
             {
                 // ALWAYS set the latency mode back
                 GCSettings.LatencyMode = oldMode;
+                Monitor.Exit(tickLock);
             }
 
-            // Forced collection after each tick to free the image and byte arrays allocated for
-            // it.
+            // Forced collection after each tick to free the byte arrays allocated for it.
             GC.Collect();
 
 
@@ -414,6 +426,7 @@ namespace files_to_shm
                 // Always re-encoded as BMP, whatever the source extension, so readers get one
                 // format for every input.
                 frame.Save(converter, ImageFormat.Bmp);
+                frame.Dispose();
                 newFrame = converter.ToArray();
 
                 // Writes only the bytes of the encoded image; anything beyond them in the segment
@@ -425,6 +438,7 @@ namespace files_to_shm
             {
                 // A missing image is replaced by a full-size block of zero bytes.
                 viewCam.Write(nagyonNull, 0, nagyonNull.Length);
+                viewCam.Close();
                 Console.WriteLine(fileName + " does not exist");
 
             }
@@ -451,8 +465,9 @@ namespace files_to_shm
                     StreamReader sr = File.OpenText(lidarfileName);
                     int arrPos = 0;
                     // Each line must hold at least four space-separated numbers; a file with fewer
-                    // than 14976 points leaves the rest of singleFrameArray holding the previous
-                    // frame's values.
+                    // than 14976 points leaves the rest of singleFrameArray zero, as a missing file
+                    // does.
+                    Array.Clear(singleFrameArray, 0, singleFrameArray.Length);
                     while (sr.EndOfStream == false)
                     {
                         String line = sr.ReadLine();// Read the line

@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Reflection;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -128,7 +129,7 @@ namespace files_to_shm
             Program.TimerCallback(null);
             Assert.Equal(new float[] { 1.5f, -2, 3.25f, 4, 5, 6, 7, 8 }, ReadFloats("shm_1", 8));
             Program.TimerCallback(null);
-            Assert.Equal(new float[] { 9, 10.5f, 11, 12 }, ReadFloats("shm_2", 4));
+            Assert.Equal(new float[] { 9, 10.5f, 11, 12, 0, 0, 0, 0 }, ReadFloats("shm_2", 8));
             Assert.Contains(lidar + "2.xyz to LiDAR shared memory ID: 1", output.ToString());
             Program.TimerCallback(null);
             Assert.All(Read("shm_1", Program.max_memory_size), b => Assert.Equal(0, b));
@@ -141,7 +142,8 @@ namespace files_to_shm
             string csv = Path.Combine(dir, "meta.csv");
             File.WriteAllText(csv, "frameNr;lat;lon;alt;vel;Ax;Ay;Az;Mx;My;Mz\n" +
                 "1;47.5;19.25;120;3.5;0.1;0.2;9.81;100;200;300\n" +
-                "2;47.6;19.5;121;4;0.3;0.4;9.8;101;201;301\n");
+                "2;47.6;19.5;121;4;0.3;0.4;9.8;101;201;301\n" +
+                "5;47.7;19.75;122;4.5;0.5;0.6;9.79;102;202;302\n");
             Start("-m", "3", "--cam0", "not defined", "-c", csv);
 
             Program.TimerCallback(null);
@@ -167,6 +169,19 @@ namespace files_to_shm
                 foreach (string flag in new[] { "camera_flag", "sync_mem", "meta_flag" })
                     Assert.Equal(tick % 2, BitConverter.ToInt32(Read(flag, 4), 0));
             }
+
+            // A tick that comes while another still runs is skipped, so fn and the set move once.
+            using (Bitmap image = new Bitmap(1920, 1200))
+                image.Save(Path.Combine(dir, "c0_1.jpg"), ImageFormat.Jpeg);
+            Start("-b", dir, "-m", "3", "-e", "jpg", "--cam0", "c0_");
+            Barrier barrier = new Barrier(2);
+            Thread other = new Thread(() => { barrier.SignalAndWait(); Program.TimerCallback(null); });
+            other.Start();
+            barrier.SignalAndWait();
+            Program.TimerCallback(null);
+            other.Join();
+            Assert.Equal(2, Program.fn);
+            Assert.Equal(1, Program.active_buffer_flag);
         }
     }
 }
