@@ -79,7 +79,7 @@ namespace files_to_shm
         /// </summary>
         public static int active_buffer_flag = 0;
 
-        public static byte[] nagyonNull = new byte[camera_frame_size];
+        public static byte[] zeroFrame = new byte[camera_frame_size];
         /// <summary>
         /// Current frame number, starting at 1; each camera adds its own offset, while lidar and
         /// metadata use it without an offset.
@@ -437,7 +437,7 @@ namespace files_to_shm
             else
             {
                 // A missing image is replaced by a full-size block of zero bytes.
-                viewCam.Write(nagyonNull, 0, nagyonNull.Length);
+                viewCam.Write(zeroFrame, 0, zeroFrame.Length);
                 viewCam.Close();
                 Console.WriteLine(fileName + " does not exist");
 
@@ -517,11 +517,11 @@ namespace files_to_shm
 
             //Write
             //frameNr;lat[deg]; lon[deg]; alt[m]; velocity[m / s]; Ax[m / s ^ 2]; Ay[m / s ^ 2]; Az[m / s ^ 2]; Mx[mgauss]; My[mgauss]; Mz[mgauss]\n"
-            metaLine burkolat = metaHandler.getMetaData(fn);
+            metaLine frameMeta = metaHandler.getMetaData(fn);
 
             // frameID 0 marks a row never filled from the csv; then nothing is written and the
             // buffer keeps its older content.
-            if (burkolat.frameID == 0 && fn != 0)
+            if (frameMeta.frameID == 0 && fn != 0)
             {
                 Console.WriteLine("No metadata for frameID: " + fn.ToString());
             }
@@ -531,17 +531,17 @@ namespace files_to_shm
                 // Mixing int and float gives a float[], so frameID is sent as a float and each
                 // entry takes 4 bytes, 44 in all.
                 var bigMemChunk = new[] {
-                burkolat.frameID,
-                burkolat.lat,
-                burkolat.lon,
-                burkolat.alt,
-                burkolat.vel,
-                burkolat.Ax,
-                burkolat.Ay,
-                burkolat.Az,
-                burkolat.Mx,
-                burkolat.My,
-                burkolat.Mz }; // List of your data objects that we want ot write to shmem on this iteration
+                frameMeta.frameID,
+                frameMeta.lat,
+                frameMeta.lon,
+                frameMeta.alt,
+                frameMeta.vel,
+                frameMeta.Ax,
+                frameMeta.Ay,
+                frameMeta.Az,
+                frameMeta.Mx,
+                frameMeta.My,
+                frameMeta.Mz }; // List of your data objects that we want ot write to shmem on this iteration
 
                 MemoryMappedViewStream metaViewStream;
                 metaViewStream = shared_metadata[active_buffer_flag].CreateViewStream();
