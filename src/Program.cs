@@ -62,7 +62,7 @@ namespace files_to_shm
         /// <summary>
         /// Eleven 4-byte values: the frame number and ten floats, 44 bytes.
         /// </summary>
-        public static int meta_sync_size = 11 * 4;
+        public static int meta_memory_size = 11 * 4;
         public static MemoryMappedFile[] shared_metadata = new MemoryMappedFile[2];
 
 
@@ -153,7 +153,7 @@ namespace files_to_shm
                 }
                 for (int i = 0; i < meta_memory_names.Length; i++)
                 {
-                    shared_metadata[i] = MemoryMappedFile.CreateOrOpen(meta_memory_names[i], meta_sync_size);
+                    shared_metadata[i] = MemoryMappedFile.CreateOrOpen(meta_memory_names[i], meta_memory_size);
                 }
 
 
@@ -546,7 +546,7 @@ namespace files_to_shm
                 MemoryMappedViewStream metaViewStream;
                 metaViewStream = shared_metadata[active_buffer_flag].CreateViewStream();
                 byte[] metaByteArray;
-                metaByteArray = new byte[meta_sync_size];
+                metaByteArray = new byte[meta_memory_size];
 
                 Buffer.BlockCopy(bigMemChunk, 0, metaByteArray, 0, metaByteArray.Length);
                 metaViewStream.Write(metaByteArray, 0, metaByteArray.Length);

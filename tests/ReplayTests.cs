@@ -44,7 +44,7 @@ namespace files_to_shm
             for (int i = 0; i < Program.camera_memory_names.Length; i++)
                 Program.shared_camera_frames[i] = MemoryMappedFile.CreateOrOpen(Program.camera_memory_names[i], Program.camera_frame_size);
             for (int i = 0; i < Program.meta_memory_names.Length; i++)
-                Program.shared_metadata[i] = MemoryMappedFile.CreateOrOpen(Program.meta_memory_names[i], Program.meta_sync_size);
+                Program.shared_metadata[i] = MemoryMappedFile.CreateOrOpen(Program.meta_memory_names[i], Program.meta_memory_size);
             MethodInfo argParse = typeof(Program).GetMethod("ArgParse", BindingFlags.NonPublic | BindingFlags.Static);
             Parser.Default.ParseArguments<Args>(args).WithParsed(opts => argParse.Invoke(null, new object[] { opts }));
             Program.runParams.baseDir = Program.runParams.baseDir + Path.DirectorySeparatorChar;
