@@ -130,7 +130,7 @@ namespace files_to_shm
         }
 
 
-        private static Exception ArgumentException { get; set; } = new ArgumentException("One or more options are invalid.");
+        private static Exception InvalidOptionsException { get; set; } = new ArgumentException("One or more options are invalid.");
 
         static void Main(string[] args)
         {
@@ -588,7 +588,7 @@ namespace files_to_shm
                         Console.WriteLine(validationResult.ErrorMessage);
                     }
 
-                    throw ArgumentException;
+                    throw InvalidOptionsException;
                 }
 
                 Console.WriteLine("BaseDir: " + opts.BaseDir);
