@@ -101,9 +101,7 @@ namespace files_to_shm
         {
 
             // metaLine is a struct, so the returned row is a copy.
-            metaLine output = new metaLine();
-            output = metadata[id];
-            return output;
+            return metadata[id];
         }
 
 
