@@ -63,7 +63,7 @@ namespace files_to_shm
         /// Eleven 4-byte values: the frame number and ten floats, 44 bytes.
         /// </summary>
         public static int meta_memory_size = 11 * 4;
-        public static MemoryMappedFile[] shared_metadata = new MemoryMappedFile[2];
+        public static MemoryMappedFile[] shared_metadata = new MemoryMappedFile[meta_memory_names.Length];
 
 
 
