@@ -243,45 +243,31 @@ namespace files_to_shm
                 GCSettings.LatencyMode = GCLatencyMode.LowLatency;
 
 
-                int id = 0;
-
                 // intput filename structure should be  anythingHere{camNumber}{frameNumber}.{extension}
 
                 if (runParams.cam0 != "not defined")
                 {
-                    id = 0;
-
-                    fillCameras(id);
+                    fillCameras(0);
                 }
                 if (runParams.cam1 != "not defined")
                 {
-                    id = 1;
-
-                    fillCameras(id);
+                    fillCameras(1);
                 }
                 if (runParams.cam2 != "not defined")
                 {
-                    id = 2;
-
-                    fillCameras(id);
+                    fillCameras(2);
                 }
                 if (runParams.cam3 != "not defined")
                 {
-                    id = 3;
-
-                    fillCameras(id);
+                    fillCameras(3);
                 }
                 if (runParams.cam4 != "not defined")
                 {
-                    id = 4;
-
-                    fillCameras(id);
+                    fillCameras(4);
                 }
                 if (runParams.cam5 != "not defined")
                 {
-                    id = 5;
-
-                    fillCameras(id);
+                    fillCameras(5);
 
 
                 }
